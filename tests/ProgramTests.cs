@@ -16,14 +16,14 @@ namespace fwhole.Tests
         // Runs fwhole with the given arguments and returns the rules file's lines afterwards.
         private string[] Run(params string[] args)
         {
+            string rules = Path.Combine(folder, "rules.txt");
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" +
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fwhole.exe") + "\" \"" +
                 string.Join("\" \"", args) + "\"");
             info.UseShellExecute = false;
-            info.EnvironmentVariables["NETFW_RULES"] = Path.Combine(folder, "rules.txt");
+            info.EnvironmentVariables["NETFW_RULES"] = rules;
             info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + folder;
             Process.Start(info).WaitForExit();
-            string rules = Path.Combine(folder, "rules.txt");
             return File.Exists(rules) ? File.ReadAllLines(rules) : new string[0];
         }
 
