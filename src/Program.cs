@@ -114,6 +114,9 @@ namespace fwhole
                         if (tmpRule.ApplicationName == strPath)
                         {
                             again = true;
+                            // Other applications' rules may share the name: a unique one first makes
+                            // Remove take this rule alone.
+                            tmpRule.Name = Guid.NewGuid().ToString();
                             fwPolicy.Rules.Remove(tmpRule.Name);
                             break;
                         }

@@ -46,10 +46,10 @@ namespace fwhole.Tests
         [Fact]
         public void RemoveDeletesEveryRuleOfThePathOnly()
         {
+            Run("add", "App", "/opt/other", "udp", "53");
             Run("add", "App", "/opt/app", "both", "8080");
-            Run("add", "Other", "/opt/other", "udp", "53");
 
-            Assert.Equal(new[] { "Other\t/opt/other\t17\t53\t2\tTrue" }, Run("remove", "/opt/app"));
+            Assert.Equal(new[] { "App\t/opt/other\t17\t53\t2\tTrue" }, Run("remove", "/opt/app"));
         }
 
         [Fact]
